@@ -18,6 +18,7 @@ using System.Xml;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Web;
+using System.Configuration;
 
 namespace Uploader
 {
@@ -35,7 +36,7 @@ namespace Uploader
         public static progressForm pp;
 
         public static string main_do_you = "Do you need to upload files";
-        public static string main_not_exceed = "Files should not exceed 60M.";
+        public static string main_not_exceed = "Files should not exceed 30M.";
         public static string main_upload_error = "Upload Error.";
         public static string main_please_select = "Please select a file.";
         public static string main_tasks_cancel = "Background tasks cancelled.";
@@ -50,6 +51,11 @@ namespace Uploader
         public static string main_error408 = "扫描调度出错！";
         public static int process_flag = 1;
         public static string _currentLang = "en";
+        // Scheme and host of the scanning service's addresses, from App.config.
+        public static string api_host = ConfigurationManager.AppSettings["api_host"];
+        public static string client_host = ConfigurationManager.AppSettings["client_host"];
+        public static string www_host = ConfigurationManager.AppSettings["www_host"];
+        public static string report_host = ConfigurationManager.AppSettings["report_host"];
         public MainWindow()
         {
             InitializeComponent();
@@ -132,7 +138,7 @@ namespace Uploader
                     }
                     catch
                     {
-                        break;
+                        continue;
                     }
                 }
             }
@@ -505,7 +511,7 @@ namespace Uploader
             string sResult = "";
             try
             {               
-                string uploadUrl = "https://api.filescan.example/api_file_upload/up/up.php?partner=PARTNER_ID&key=API_KEY";
+                string uploadUrl = api_host + "/api_file_upload/up/up.php?partner=PARTNER_ID&key=API_KEY";
                 string fp = "";
                 string fn = "";
                 if (args.Argument != null)
@@ -569,11 +575,11 @@ namespace Uploader
                             int history_flag = (int)joo["history_flag"];//查找 
                             if (work_id > history_flag)//异步扫
                             {
-                                System.Diagnostics.Process.Start("http://r.filescan.example/language/" + _currentLang + "/report/" + sid);//进入扫描报告页面
+                                System.Diagnostics.Process.Start(report_host + "/language/" + _currentLang + "/report/" + sid);//进入扫描报告页面
                             }
                             else//查询
                             {
-                                System.Diagnostics.Process.Start("http://r.filescan.example/language/" + _currentLang + "/" + sid);//进入历史页面
+                                System.Diagnostics.Process.Start(report_host + "/language/" + _currentLang + "/" + sid);//进入历史页面
                             }
                         }
                         else if (status.Equals("200"))
@@ -588,15 +594,15 @@ namespace Uploader
                             // therefore carries the plain name and the query string the
                             // URL-encoded one; for example "a b.exe" becomes "a+b.exe" in the URL.
                             f_name = HttpUtility.UrlEncode(f_name,Encoding.UTF8);
-                            string result_getsid = CreatePostHttpResponse("http://client.filescan.example/scanapi/external_autoscan_api.php?filename=" + f_name, signDictionary);
-                            Console.WriteLine("http://client.filescan.example/scanapi/external_autoscan_api.php?filename=" + f_name);
+                            string result_getsid = CreatePostHttpResponse(client_host + "/scanapi/external_autoscan_api.php?filename=" + f_name, signDictionary);
+                            Console.WriteLine(client_host + "/scanapi/external_autoscan_api.php?filename=" + f_name);
                             JObject joo_getsid = (JObject)JsonConvert.DeserializeObject(result_getsid);
                             string status_getsid = joo_getsid["status"].ToString();
                             if (status_getsid.Equals("200"))
                             {
                                 string sid_g = joo_getsid["sid"].ToString();
                                 Dictionary<string, string> notDictionary = new Dictionary<string, string>();
-                                string res_notify = CreatePostHttpResponse("http://www.filescan.example/index.php?ctl=scanapi&sid=" + sid_g, notDictionary);
+                                string res_notify = CreatePostHttpResponse(www_host + "/index.php?ctl=scanapi&sid=" + sid_g, notDictionary);
                                 JObject joo_notify = (JObject)JsonConvert.DeserializeObject(res_notify);
                                 string status_notify = joo_notify["status"].ToString();
                                 if (status_notify.Equals("200"))
@@ -605,7 +611,7 @@ namespace Uploader
                                     System.Net.ServicePointManager.Expect100Continue = false;
                                     Dictionary<string, string> getsidDictionary = new Dictionary<string, string>();
                                     Console.WriteLine("begin progressbar.................");
-                                    string result_stb = CreatePostHttpResponse("http://client.filescan.example/scanapi/scanbypython_test.php?sid=" + sid_g, getsidDictionary);
+                                    string result_stb = CreatePostHttpResponse(client_host + "/scanapi/scanbypython_test.php?sid=" + sid_g, getsidDictionary);
                                     JObject joo_stb = (JObject)JsonConvert.DeserializeObject(result_stb);
                                     string status_stb = joo_stb["status"].ToString();
                                     if (status_stb.Equals("200"))
@@ -683,6 +689,11 @@ namespace Uploader
                         result = "";
                         f_name = "";
                     }
+                    else
+                    {
+                        // The upload failed and MyUploader showed why.
+                        this.Visibility = Visibility.Visible;
+                    }
                 }
             }
             catch (Exception ee)
@@ -728,7 +739,7 @@ namespace Uploader
                 {
                     // flag=total returns the count the bar runs to. The later requests with
                     // flag=finish return how many are done.
-                    string result_st = CreatePostHttpResponse("https://api.filescan.example/api_file_upload/scanapi_getpgvalue.php?sid=" + progressForm.sid + "&flag=total", rr);
+                    string result_st = CreatePostHttpResponse(api_host + "/api_file_upload/scanapi_getpgvalue.php?sid=" + progressForm.sid + "&flag=total", rr);
                     JObject jpo = (JObject)JsonConvert.DeserializeObject(result_st);
                     Console.WriteLine("UpdateUI   ----  " + result_st);
                     string status = jpo["status"].ToString();
@@ -748,7 +759,7 @@ namespace Uploader
                         // plus request time.
                         for (int ii = 0; ii < 200; ii++)
                         {
-                            string result_ss = CreatePostHttpResponse("https://api.filescan.example/api_file_upload/scanapi_getpgvalue.php?sid=" + progressForm.sid + "&flag=finish", rr);
+                            string result_ss = CreatePostHttpResponse(api_host + "/api_file_upload/scanapi_getpgvalue.php?sid=" + progressForm.sid + "&flag=finish", rr);
                             Console.WriteLine("process_flag="+process_flag+" sid ="+progressForm.sid+ "  for  " + result_ss);
                             JObject jpo2 = (JObject)JsonConvert.DeserializeObject(result_ss);
                             string status2 = jpo2["status"].ToString();
@@ -765,7 +776,7 @@ namespace Uploader
                                 // finished still opens the report.
                                 if (value == mum)
                                 {
-                                    Process.Start("http://r.filescan.example/language/" + _currentLang + "/report/" + progressForm.sid);//进入扫描报告页面
+                                    Process.Start(report_host + "/language/" + _currentLang + "/report/" + progressForm.sid);//进入扫描报告页面
                                     break;
                                 }
                                 else
