@@ -36,10 +36,11 @@ app.MapPost("/api_file_upload/up/up.php", async (HttpRequest request) =>
     var content = new MemoryStream();
     await section.Body.CopyToAsync(content);
     var name = HeaderUtilities.RemoveQuotes(disposition.FileName).Value;
-    var hash = Convert.ToHexString(SHA256.HashData(content.ToArray())).ToLowerInvariant();
+    var bytes = content.ToArray();
+    var hash = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
     lock (gate)
     {
-        files[name] = content.ToArray();
+        files[name] = bytes;
         var scan = scans.FirstOrDefault(s => s.Sha256 == hash);
         if (scan == null)
         {
