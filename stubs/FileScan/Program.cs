@@ -9,7 +9,7 @@ using Microsoft.Net.Http.Headers;
 
 const long MaxSize = 30 * 1024 * 1024;
 const int Engines = 10;
-var files = new Dictionary<string, byte[]>();
+var files = new Dictionary<string, (byte[] Content, string Sha256)>();
 var scans = new List<Scan>();
 var gate = new object();
 
@@ -40,7 +40,7 @@ app.MapPost("/api_file_upload/up/up.php", async (HttpRequest request) =>
     var hash = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
     lock (gate)
     {
-        files[name] = bytes;
+        files[name] = (bytes, hash);
         var scan = scans.FirstOrDefault(s => s.Sha256 == hash);
         if (scan == null)
         {
@@ -54,15 +54,15 @@ app.MapPost("/scanapi/external_autoscan_api.php", (string filename) =>
 {
     lock (gate)
     {
-        if (filename == null || !files.TryGetValue(filename, out var content))
+        if (filename == null || !files.TryGetValue(filename, out var file))
         {
             return Results.Json(new { status = "406" });
         }
-        if (content.Length == 0)
+        if (file.Content.Length == 0)
         {
             return Results.Json(new { status = "402" });
         }
-        if (content.Length > MaxSize)
+        if (file.Content.Length > MaxSize)
         {
             return Results.Json(new { status = "403" });
         }
@@ -71,8 +71,8 @@ app.MapPost("/scanapi/external_autoscan_api.php", (string filename) =>
             Sid = Guid.NewGuid().ToString("N"),
             Number = scans.Count + 1,
             Name = filename,
-            Size = content.Length,
-            Sha256 = Convert.ToHexString(SHA256.HashData(content)).ToLowerInvariant()
+            Size = file.Content.Length,
+            Sha256 = file.Sha256
         };
         scans.Add(scan);
         return Results.Json(new { status = "200", sid = scan.Sid });
