@@ -68,7 +68,7 @@ namespace Uploader
             List<CategoryInfo> digitalSign = new List<CategoryInfo>
             {
                 new CategoryInfo { Name = "Česky", Value = "cs" },
-                new CategoryInfo { Name = "Sprichwort", Value = "de" },
+                new CategoryInfo { Name = "Deutsch", Value = "de" },
                 new CategoryInfo { Name = "English", Value = "en" },
                 new CategoryInfo { Name = "Español", Value = "es-ar" },            
                 new CategoryInfo { Name = "Le français", Value = "fr" },
@@ -82,7 +82,7 @@ namespace Uploader
                 new CategoryInfo { Name = "русский", Value = "ru" },
                 new CategoryInfo { Name = "ไทย", Value = "th" },
                 new CategoryInfo { Name = "Türk dili", Value = "tr" },
-                new CategoryInfo { Name = "Tuaisceart éireann", Value = "uk" },
+                new CategoryInfo { Name = "Українська", Value = "uk" },
                 new CategoryInfo { Name = "中文", Value = "zh-cn" },
                 new CategoryInfo { Name = "中文繁體", Value = "zh-tw" }
                
@@ -322,7 +322,7 @@ namespace Uploader
 
         }
         /// <summary>
-        /// Posts the parameters in UTF-8 as "key=value" pairs joined with '&amp;', values
+        /// Posts the parameters as a form in UTF-8, "key=value" pairs joined with '&amp;', values
         /// unescaped, and returns the response body. With null or empty parameters no body is
         /// written. On any failure it shows a message and returns what was read so far, normally
         /// "".
@@ -336,7 +336,7 @@ namespace Uploader
 
                 var request = WebRequest.Create(url) as HttpWebRequest;
                 request.Method = "POST";
-                request.ContentType = "application/json";
+                request.ContentType = "application/x-www-form-urlencoded";
                 // 360000 ms is 6 minutes, applied to GetRequestStream and GetResponse.
                 request.Timeout = 360000;
                 request.KeepAlive = false;
@@ -369,8 +369,11 @@ namespace Uploader
                 }
                 var webResponse = request.GetResponse() as HttpWebResponse;
                 Stream receiveStream = webResponse.GetResponseStream();
-                StreamReader sr = new StreamReader(receiveStream, System.Text.Encoding.UTF8);
-                sResult = sr.ReadToEnd();
+                // Disposing the reader closes the response stream, on an error too.
+                using (StreamReader sr = new StreamReader(receiveStream, System.Text.Encoding.UTF8))
+                {
+                    sResult = sr.ReadToEnd();
+                }
 
                 if (webResponse != null)
                 {
@@ -459,9 +462,11 @@ namespace Uploader
                 if (worker.CancellationPending)
                 {
                     fileStream.Close();
-                    requestStream.Close();
+                    // The body is short of ContentLength, so the request is aborted: closing its
+                    // stream would throw, and no footer or response follows.
+                    webRequest.Abort();
                     args.Cancel = true;
-                    break;
+                    return sResult;
                 }
                 // The value passed as a percentage is the running byte count. The handler writes
                 // it straight into the bar, whose Maximum was set to the body length.
