@@ -65,7 +65,7 @@ namespace Uploader
             // Value is the code used both for the file Languages/<code>.xml and in the report
             // URLs. A new language needs an entry here, a branch in Combotype_SelectionChanged,
             // and the file.
-            List<CategoryInfo> digitalSign = new List<CategoryInfo>
+            List<CategoryInfo> languages = new List<CategoryInfo>
             {
                 new CategoryInfo { Name = "Česky", Value = "cs" },
                 new CategoryInfo { Name = "Deutsch", Value = "de" },
@@ -88,7 +88,7 @@ namespace Uploader
                
             };
             
-            combotype.ItemsSource = digitalSign;
+            combotype.ItemsSource = languages;
             combotype.DisplayMemberPath = "Name";
             combotype.SelectedValuePath = "Value";
             // Index 2 is English ("en"), matching the en.xml the XAML loads. Setting it raises
