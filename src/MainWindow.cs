@@ -128,7 +128,6 @@ namespace Uploader
                 {
                     try
                     {
-                        ListViewItem itm = new ListViewItem();
                         Processlist.Items.Add(new
                         {
                             processID = P.Id.ToString(),
@@ -918,9 +917,6 @@ namespace Uploader
             long sResult = 0;
             try
             {
-                string strFileToUpload = path;
-
-
                 string paramName = "file";
                 string boundary = "----------" + DateTime.Now.Ticks.ToString("x");
                 byte[] footerbytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
@@ -932,7 +928,7 @@ namespace Uploader
                 sb.Append("Content-Disposition: form-data; name=\"");
                 sb.Append(paramName);
                 sb.Append("\"; filename=\"");
-                sb.Append(Path.GetFileName(strFileToUpload));
+                sb.Append(Path.GetFileName(path));
                 sb.Append("\"");
                 sb.Append("\r\n");
                 sb.Append("Content-Type: ");
@@ -943,10 +939,9 @@ namespace Uploader
                 string strPostData = sb.ToString();
                 byte[] postdata = System.Text.Encoding.UTF8.GetBytes(strPostData);
                 // file to upload
-                using (FileStream fileStream = new FileStream(strFileToUpload, FileMode.Open, FileAccess.Read))
+                using (FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read))
                 {
-                    long length = postdata.Length + fileStream.Length + footerbytes.Length;
-                    sResult = length;
+                    sResult = postdata.Length + fileStream.Length + footerbytes.Length;
                 }
                 return sResult;
             }
@@ -1068,7 +1063,6 @@ namespace Uploader
         /// </summary>
         public static void setMessageValue(XmlDataProvider provider)
         {
-            XmlElement xmlElement = provider.Document.DocumentElement;
             XmlNodeList xnl = provider.Document.SelectNodes("//resource");
             foreach (XmlNode xmlNode in xnl)
             {
