@@ -914,7 +914,7 @@ namespace Uploader
         /// </summary>
         public static long getLength(string path)
         {
-            long sResult = 0;
+            long length = 0;
             try
             {
                 string paramName = "file";
@@ -941,14 +941,14 @@ namespace Uploader
                 // file to upload
                 using (FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read))
                 {
-                    sResult = postdata.Length + fileStream.Length + footerbytes.Length;
+                    length = postdata.Length + fileStream.Length + footerbytes.Length;
                 }
-                return sResult;
+                return length;
             }
             catch(Exception ee)
             {
                 MessageBox.Show("getLength error "+ee.Message);
-                return sResult;
+                return length;
             }
         }
         private void Combotype_SelectionChanged(object sender, SelectionChangedEventArgs e)
