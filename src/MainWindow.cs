@@ -521,8 +521,8 @@ namespace Uploader
                 if (args.Argument != null)
                 {
                     string[] str = (string[])args.Argument;
-                    fp = (string)str[0];
-                    fn = (string)str[1];
+                    fp = str[0];
+                    fn = str[1];
 
                 }
                 sResult = MyUploader(fp, uploadUrl, sender, args);
@@ -774,7 +774,7 @@ namespace Uploader
                                 {
                                     // Percentage is the finished count over the total, truncated:
                                     // 17 of 40 gives 42%.
-                                    pp.percent.Content = (int)((double)value / (double)mum * 100) + "%";
+                                    pp.percent.Content = (int)((double)value / mum * 100) + "%";
                                 }));
                                 // value == mum is tested before mum == 0, so a total of 0 with 0
                                 // finished still opens the report.
@@ -1069,61 +1069,61 @@ namespace Uploader
                 string resourceName = ((XmlElement)xmlNode).GetAttribute("name");
                 if (resourceName == "main_do_you")
                 {
-                    main_do_you = ((XmlElement)xmlNode).InnerText;
+                    main_do_you = xmlNode.InnerText;
                 }
                 if (resourceName == "main_not_exceed")
                 {
-                    main_not_exceed = ((XmlElement)xmlNode).InnerText;
+                    main_not_exceed = xmlNode.InnerText;
                 }
 
                 if (resourceName == "main_upload_error")
                 {
-                    main_upload_error = ((XmlElement)xmlNode).InnerText;
+                    main_upload_error = xmlNode.InnerText;
                 }
                 if (resourceName == "main_please_select")
                 {
-                    main_please_select = ((XmlElement)xmlNode).InnerText;
+                    main_please_select = xmlNode.InnerText;
                 }
                 if (resourceName == "main_tasks_cancel")
                 {
-                    main_tasks_cancel = ((XmlElement)xmlNode).InnerText;
+                    main_tasks_cancel = xmlNode.InnerText;
                 }
 
                 if (resourceName == "main_scan_error")
                 {
-                    main_scan_error = ((XmlElement)xmlNode).InnerText;
+                    main_scan_error = xmlNode.InnerText;
                 }
                 if (resourceName == "main_error401")
                 {
-                    main_error401 = ((XmlElement)xmlNode).InnerText;
+                    main_error401 = xmlNode.InnerText;
                 }
                 if (resourceName == "main_error402")
                 {
-                    main_error402 = ((XmlElement)xmlNode).InnerText;
+                    main_error402 = xmlNode.InnerText;
                 }
                 if (resourceName == "main_error403")
                 {
-                    main_error403 = ((XmlElement)xmlNode).InnerText;
+                    main_error403 = xmlNode.InnerText;
                 }
                 if (resourceName == "main_error404")
                 {
-                    main_error404 = ((XmlElement)xmlNode).InnerText;
+                    main_error404 = xmlNode.InnerText;
                 }
                 if (resourceName == "main_error405")
                 {
-                    main_error405 = ((XmlElement)xmlNode).InnerText;
+                    main_error405 = xmlNode.InnerText;
                 }
                 if (resourceName == "main_error406")
                 {
-                    main_error406 = ((XmlElement)xmlNode).InnerText;
+                    main_error406 = xmlNode.InnerText;
                 }
                 if (resourceName == "main_error407")
                 {
-                    main_error407 = ((XmlElement)xmlNode).InnerText;
+                    main_error407 = xmlNode.InnerText;
                 }
                 if (resourceName == "main_error408")
                 {
-                    main_error408 = ((XmlElement)xmlNode).InnerText;
+                    main_error408 = xmlNode.InnerText;
                 }
 
 
