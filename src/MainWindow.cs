@@ -591,31 +591,31 @@ namespace Uploader
                             // Three requests follow in order, each only if the previous one
                             // answered status "200": fetch a sid, notify with it, start the scan.
                             // Only then does the scan worker begin polling.
-                            Dictionary<string, string> signDictionary = new Dictionary<string, string>();
-                            signDictionary.Add("filename", f_name);
-                            signDictionary.Add("b", "5");
-                            // Encoded only after the raw name went into signDictionary. The body
+                            Dictionary<string, string> getsidDictionary = new Dictionary<string, string>();
+                            getsidDictionary.Add("filename", f_name);
+                            getsidDictionary.Add("b", "5");
+                            // Encoded only after the raw name went into getsidDictionary. The body
                             // therefore carries the plain name and the query string the
                             // URL-encoded one; for example "a b.exe" becomes "a+b.exe" in the URL.
                             f_name = HttpUtility.UrlEncode(f_name,Encoding.UTF8);
-                            string result_getsid = CreatePostHttpResponse(client_host + "/scanapi/external_autoscan_api.php?filename=" + f_name, signDictionary);
+                            string result_getsid = CreatePostHttpResponse(client_host + "/scanapi/external_autoscan_api.php?filename=" + f_name, getsidDictionary);
                             Console.WriteLine(client_host + "/scanapi/external_autoscan_api.php?filename=" + f_name);
                             JObject joo_getsid = (JObject)JsonConvert.DeserializeObject(result_getsid);
                             string status_getsid = joo_getsid["status"].ToString();
                             if (status_getsid.Equals("200"))
                             {
                                 string sid_g = joo_getsid["sid"].ToString();
-                                Dictionary<string, string> notDictionary = new Dictionary<string, string>();
-                                string res_notify = CreatePostHttpResponse(www_host + "/index.php?ctl=scanapi&sid=" + sid_g, notDictionary);
+                                Dictionary<string, string> notifyDictionary = new Dictionary<string, string>();
+                                string res_notify = CreatePostHttpResponse(www_host + "/index.php?ctl=scanapi&sid=" + sid_g, notifyDictionary);
                                 JObject joo_notify = (JObject)JsonConvert.DeserializeObject(res_notify);
                                 string status_notify = joo_notify["status"].ToString();
                                 if (status_notify.Equals("200"))
                                 {
                                     progressForm.sid = sid_g;
                                     System.Net.ServicePointManager.Expect100Continue = false;
-                                    Dictionary<string, string> getsidDictionary = new Dictionary<string, string>();
+                                    Dictionary<string, string> stbDictionary = new Dictionary<string, string>();
                                     Console.WriteLine("begin progressbar.................");
-                                    string result_stb = CreatePostHttpResponse(client_host + "/scanapi/scanbypython_test.php?sid=" + sid_g, getsidDictionary);
+                                    string result_stb = CreatePostHttpResponse(client_host + "/scanapi/scanbypython_test.php?sid=" + sid_g, stbDictionary);
                                     JObject joo_stb = (JObject)JsonConvert.DeserializeObject(result_stb);
                                     string status_stb = joo_stb["status"].ToString();
                                     if (status_stb.Equals("200"))
@@ -737,22 +737,22 @@ namespace Uploader
                     pp.Show();
                 }));
                 Thread.Sleep(2000);
-                var rr = new System.Collections.Generic.Dictionary<string, string>();
-                rr.Add("a", "4");               
+                var parameters = new System.Collections.Generic.Dictionary<string, string>();
+                parameters.Add("a", "4");               
                 while (true)
                 {
                     // flag=total returns the count the bar runs to. The later requests with
                     // flag=finish return how many are done.
-                    string result_st = CreatePostHttpResponse(api_host + "/api_file_upload/scanapi_getpgvalue.php?sid=" + progressForm.sid + "&flag=total", rr);
+                    string result_st = CreatePostHttpResponse(api_host + "/api_file_upload/scanapi_getpgvalue.php?sid=" + progressForm.sid + "&flag=total", parameters);
                     JObject jpo = (JObject)JsonConvert.DeserializeObject(result_st);
                     Console.WriteLine("UpdateUI   ----  " + result_st);
                     string status = jpo["status"].ToString();
                     if (status.Equals("200"))
                     {
-                        int mum = (int)jpo["value"];
+                        int totalCount = (int)jpo["value"];
                         this.Dispatcher.Invoke(new Action(() =>
                         {
-                            pp.progressBar1.Maximum = mum;
+                            pp.progressBar1.Maximum = totalCount;
                         }));
                         this.Dispatcher.Invoke(new Action(() =>
                         {
@@ -763,7 +763,7 @@ namespace Uploader
                         // plus request time.
                         for (int ii = 0; ii < 200; ii++)
                         {
-                            string result_ss = CreatePostHttpResponse(api_host + "/api_file_upload/scanapi_getpgvalue.php?sid=" + progressForm.sid + "&flag=finish", rr);
+                            string result_ss = CreatePostHttpResponse(api_host + "/api_file_upload/scanapi_getpgvalue.php?sid=" + progressForm.sid + "&flag=finish", parameters);
                             Console.WriteLine("process_flag="+process_flag+" sid ="+progressForm.sid+ "  for  " + result_ss);
                             JObject jpo2 = (JObject)JsonConvert.DeserializeObject(result_ss);
                             string status2 = jpo2["status"].ToString();
@@ -774,18 +774,18 @@ namespace Uploader
                                 {
                                     // Percentage is the finished count over the total, truncated:
                                     // 17 of 40 gives 42%.
-                                    pp.percent.Content = (int)((double)value / mum * 100) + "%";
+                                    pp.percent.Content = (int)((double)value / totalCount * 100) + "%";
                                 }));
-                                // value == mum is tested before mum == 0, so a total of 0 with 0
-                                // finished still opens the report.
-                                if (value == mum)
+                                // value == totalCount is tested before totalCount == 0, so a total of 0
+                                // with 0 finished still opens the report.
+                                if (value == totalCount)
                                 {
                                     Process.Start(report_host + "/language/" + _currentLang + "/report/" + progressForm.sid);//进入扫描报告页面
                                     break;
                                 }
                                 else
                                 {
-                                    if (mum == 0)
+                                    if (totalCount == 0)
                                     {
                                         
                                         break;
