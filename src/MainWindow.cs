@@ -173,15 +173,14 @@ namespace Uploader
                 f_name = filename;
 
                 long ff = getLength(filepath);
-                // 31457280 is 30 × 1024 × 1024 bytes. Because ff is below it, the cast to int for
-                // the progress maximum cannot overflow.
+                // 31457280 is 30 × 1024 × 1024 bytes.
                 if (ff < 31457280L)
                 {
                     uu = new uploading();
                     uploading.w1 = this;
                     uu.WindowStartupLocation = WindowStartupLocation.CenterScreen;
                     uu.Show();
-                    uu.progressBar.Maximum = (int)ff;
+                    uu.progressBar.Maximum = ff;
                     // The main window stays hidden until a completion handler or an error path
                     // makes it visible again.
                     this.Visibility = Visibility.Hidden;
@@ -239,7 +238,7 @@ namespace Uploader
                         uploading.w1 = this;
                         uu.WindowStartupLocation = WindowStartupLocation.CenterScreen;
                         uu.Show();
-                        uu.progressBar.Maximum = (int)ff;
+                        uu.progressBar.Maximum = ff;
                         this.Visibility = Visibility.Hidden;
                         if (!bgWorker.IsBusy)
                         {
@@ -294,7 +293,7 @@ namespace Uploader
                         uploading.w1 = this;
                         uu.WindowStartupLocation = WindowStartupLocation.CenterScreen;
                         uu.Show();
-                        uu.progressBar.Maximum = (int)ff;
+                        uu.progressBar.Maximum = ff;
                         this.Visibility = Visibility.Hidden;
                         if (!bgWorker.IsBusy)
                         {
